@@ -49,7 +49,6 @@ python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:25 > "$mails" 2>&1 &
 server=$!
 for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null && break; sleep 0.1; done
 run -u portal -l Задачи -d 5000
-sleep 0.5
 kill "$server"
 # Each message the server printed, as "From -> To: decoded body".
 out+=$(python3 - "$mails" <<'PY'
