@@ -64,7 +64,7 @@ namespace reminder
                 //Устанавливаем соединение с сайтом
                 try
                 {
-                    if (!(uzel.StartsWith("http://", StringComparison.OrdinalIgnoreCase)))
+                    if (!(uzel.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || uzel.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
                         targetsite = new SPSite("http://" + uzel);
                     else
                         targetsite = new SPSite(uzel);

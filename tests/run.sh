@@ -30,6 +30,12 @@ http://portal/Lists/Task%20List/DispForm.aspx?ID=1
 Просрочен Элемент:ID 2 Название: Смета
 http://portal/Lists/Task%20List/DispForm.aspx?ID=2' ]]
 record "-t prints the two overdue open items and their links"
+secure=$(mktemp)
+sed 's|http://portal|https://portal|' stubs/site.xml > "$secure"
+SHAREPOINT_DATA=$secure run -u https://portal -l Задачи -d 5000 -t
+rm -f "$secure"
+[[ $rc == 0 && $out == *'https://portal/Lists/Task%20List/DispForm.aspx?ID=2' ]]
+record "an https:// site is opened as given"
 run -u portal -d 5000
 [[ $rc == 1 && $out == "Использование: reminder -u|-uzel 'Узел' -l|-list 'Лист' "* ]]
 record "a missing -l prints the usage line"
