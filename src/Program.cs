@@ -131,11 +131,11 @@ namespace reminder
                         }
                         catch (Exception ex)
                         {
-                            // Any failure while resolving assignees stops the whole run with exit
-                            // code 1, so the items after this one get no mail.
+                            // Any failure while resolving assignees skips this item and sets exit
+                            // code 1; the items after it still get their mail.
                             Console.WriteLine("Cannot find AssignedTo user in item '- " + ex.ToString());
                             Environment.ExitCode = 1;
-                            return;
+                            continue;
                         }
                         string link;
                         link = list.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url.ToString();

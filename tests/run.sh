@@ -46,8 +46,10 @@ run -u portal -l Нет -t
 [[ $rc == 1 && $out == "Cannot connect to Sharepoint list 'Нет' - "* ]]
 record "an unknown list is reported"
 run -u portal -l Поручения -t
-[[ $rc == 1 && $out == "Cannot find AssignedTo user in item "* ]]
-record "an assignee the site lacks is reported"
+[[ $rc == 1 && $out == "Cannot find AssignedTo user in item "*'
+Просрочен Элемент:ID 2 Название: Приказ
+http://portal/Lists/Orders/DispForm.aspx?ID=2' ]]
+record "an assignee the site lacks is reported, and the next item still listed"
 
 # Sending mode, through Python's SMTP debugging server on smtp.example (127.0.0.1 in /etc/hosts).
 mails=$(mktemp)
