@@ -158,6 +158,8 @@ namespace reminder
                         {
                             smtp.Send(mail);
                         }
+                        smtp.Dispose();
+                        mail.Dispose();
                     }
                 }
             }
