@@ -100,10 +100,10 @@ namespace reminder
                     DateTime Modif = (DateTime)item["Modified"];
                     // TimeSpan.Days truncates, so a change 3 days 23 hours ago counts as 3; with
                     // -d 3 that item is not yet overdue.
-                    TimeSpan left = today - Modif;
-                    int daysleft = left.Days;
+                    TimeSpan elapsed = today - Modif;
+                    int dayselapsed = elapsed.Days;
                     //Если просрочка больше чем заданное кол-во дней, то посылаем письмо
-                    if (daysleft > days)
+                    if (dayselapsed > days)
                     {
                         //Формируем письмо
                         MailMessage mail = new MailMessage();
